@@ -41,6 +41,11 @@ public partial class MainWindow : Window
 			{
 				return;
 			}
+			if (e.Key == Key.F11)
+			{
+				SetFullscreen(!fullscreen);
+				e.Handled = true;
+			}
 		};
         log.Write("session-start", new { config, profilePath, logFile = log.FilePath,
             os = Environment.OSVersion.ToString(), runtime = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() });
