@@ -68,20 +68,22 @@ public partial class MainWindow : Window
         RegisterProtocol();
         LoadAccount();
         StartCommunity();
+        SetStatus("Loading games…");
+        var fetch = CatalogClient.Fetch(lifetime.Token);
+        // The catalog keeps loading while the login dialog is open.
         if (request.Login) OpenLogin();
+        List<ServerGameInfo> games;
         try
         {
-            SetStatus("Loading games…");
-            var catalog = await CatalogClient.Fetch(lifetime.Token);
-            Library.ItemsSource = catalog.Games;
-            SetStatus(catalog.Games.Count + " games available.");
+            games = (await fetch).Games;
+            Library.ItemsSource = games;
+            SetStatus(games.Count + " games available.");
         }
         catch (Exception ex)
         {
             SetStatus("The game catalog could not be loaded: " + ex.Message);
             return;
         }
-        var games = (List<ServerGameInfo>)Library.ItemsSource;
         if (request.GameId is not null)
         {
             var game = games.SingleOrDefault(x => x.Id == request.GameId);
