@@ -1,4 +1,3 @@
-using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using System.Diagnostics;
 using System.IO;
@@ -290,16 +289,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            var profileRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "TorlaVia", "PlayHub", "AuthBrowser");
-            var environment = await CoreWebView2Environment.CreateAsync(null, profileRoot);
-            await CommunityBrowser.EnsureCoreWebView2Async(environment);
-            var core = CommunityBrowser.CoreWebView2;
-            core.Settings.AreHostObjectsAllowed = false;
-            core.Settings.IsWebMessageEnabled = false;
-            core.Settings.AreDevToolsEnabled = false;
-            core.NewWindowRequested += (_, args) => { args.Handled = true; };
-            community = new CommunityClient(core);
+            community = new CommunityClient(await LoginWindow.OpenProfile(CommunityBrowser));
         }
         catch (Exception ex)
         {
