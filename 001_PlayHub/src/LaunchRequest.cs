@@ -19,11 +19,10 @@ public sealed record LaunchRequest(
         // falls through to option parsing and is rejected as unknown.
         if (args.Length == 1 && args[0].StartsWith("playhub:", StringComparison.OrdinalIgnoreCase))
         {
-            var uri = new Uri(args[0]);
-            // The prefix test is case-insensitive but Uri lowercases the scheme, so this rejects
-            // other schemes only. Query, fragment and user info are refused outright rather than
-            // ignored.
-            if (uri.Scheme != "playhub" || uri.Query.Length != 0 || uri.Fragment.Length != 0 || uri.UserInfo.Length != 0)
+            // A malformed link is refused here too. The prefix test is case-insensitive but Uri
+            // lowercases the scheme, so the scheme test rejects other schemes only. Query, fragment
+            // and user info are refused outright rather than ignored.
+            if (!Uri.TryCreate(args[0], UriKind.Absolute, out var uri) || uri.Scheme != "playhub" || uri.Query.Length != 0 || uri.Fragment.Length != 0 || uri.UserInfo.Length != 0)
                 throw new ArgumentException("Invalid PlayHub link.");
 
             if (uri.Host == "login" && uri.AbsolutePath.Trim('/').Length == 0)

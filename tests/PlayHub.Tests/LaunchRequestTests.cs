@@ -23,6 +23,7 @@ public class LaunchRequestTests
     [InlineData("--game a --launch --windowed")]
     [InlineData("--game a --target b --uninstall --launch")]
     [InlineData("playhub://game/dnd?x=1")]
+    [InlineData("playhub://game:x/dnd")]
     public void RejectsInvalidRequests(string line) => Assert.Throws<ArgumentException>(() => Parse(line));
 
     [Theory]
