@@ -132,7 +132,7 @@ public partial class WebSlideshowControl : UserControl
             {
                 ImageUrl = AppConfig.Resolve(u).AbsoluteUri,
                 ClickUrl = "",
-                FileName = Path.GetFileName(new Uri(u).AbsolutePath)
+                FileName = Path.GetFileName(AppConfig.Resolve(u).AbsolutePath)
             });
         }
 
@@ -151,7 +151,8 @@ public partial class WebSlideshowControl : UserControl
         }
         catch (Exception ex)
         {
-            // Unlike LoadSlides, this catch has no generation check.
+            // As in LoadSlides, a stale failure must not overwrite a newer load's state.
+            if (generation != _loadGeneration) return;
             ToolTip = $"Screenshots could not be loaded: {ex.Message}";
         }
     }
@@ -208,6 +209,8 @@ public partial class WebSlideshowControl : UserControl
         // is dropped, not queued.
         if (_slides.Count <= 1 || _isAnimating) return;
         _isAnimating = true;
+        // A load started during the download or animation owns the images and index from then on.
+        var generation = _loadGeneration;
         _timer.Stop();
 
         try
@@ -219,6 +222,7 @@ public partial class WebSlideshowControl : UserControl
 
             var nextSlide = _slides[nextIndex];
             var nextBmp = await LoadBitmapAsync(nextSlide.ImageUrl);
+            if (generation != _loadGeneration) return;
 
             var vw = SlideViewport.ActualWidth;
             // Before layout ActualWidth is 0; falls back to the control width, then 300.
@@ -259,6 +263,7 @@ public partial class WebSlideshowControl : UserControl
             NextTransform.BeginAnimation(TranslateTransform.XProperty, (AnimationTimeline?)null);
             CurrentTransform.X = 0;
             NextTransform.X = 0;
+            if (generation != _loadGeneration) return;
 
             // Swap happens only after both transforms return to 0, so the image does not jump.
             CurrentImage.Source = NextImage.Source;
@@ -277,8 +282,8 @@ public partial class WebSlideshowControl : UserControl
         {
             _isAnimating = false;
             // Restarts the timer even after failure, so a broken slide is retried on the next
-            // tick.
-            if (_slides.Count > 1 && AutoAdvance)
+            // tick; after a newer load, that load starts the timer itself.
+            if (generation == _loadGeneration && _slides.Count > 1 && AutoAdvance)
                 _timer.Start();
         }
     }
