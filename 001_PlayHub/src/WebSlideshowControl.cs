@@ -128,11 +128,12 @@ public partial class WebSlideshowControl : UserControl
 
         foreach (var u in urls)
         {
+            var uri = AppConfig.Resolve(u);
             _slides.Add(new SlideItem
             {
-                ImageUrl = AppConfig.Resolve(u).AbsoluteUri,
+                ImageUrl = uri.AbsoluteUri,
                 ClickUrl = "",
-                FileName = Path.GetFileName(AppConfig.Resolve(u).AbsolutePath)
+                FileName = Path.GetFileName(uri.AbsolutePath)
             });
         }
 
