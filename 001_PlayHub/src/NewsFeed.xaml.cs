@@ -75,7 +75,7 @@ public partial class NewsFeed : UserControl
         }
     }
 
-    private void Headline_Click(object sender, RoutedEventArgs event_)
+    private void Headline_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not Button { Tag: string url })
         {
