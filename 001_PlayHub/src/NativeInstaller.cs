@@ -161,10 +161,10 @@ public static class NativeInstaller
             {
                 throw new InvalidDataException("Duplicate package entry.");
             }
-            // The high 16 bits hold Unix mode; 0xA000 marks a symlink, and bit 1024 is the Windows
-            // reparse-point attribute.
+            // The high 16 bits hold Unix mode, where 0xA000 marks a symlink; the low bits hold the
+            // Windows attributes, where ReparsePoint marks a link.
             var unixMode = (entry.ExternalAttributes >> 16) & 0xF000;
-            if (unixMode == 0xA000 || (entry.ExternalAttributes & 1024) != 0)
+            if (unixMode == 0xA000 || (entry.ExternalAttributes & (int)FileAttributes.ReparsePoint) != 0)
             {
                 throw new InvalidDataException("Package links are prohibited.");
             }
