@@ -19,7 +19,7 @@ public partial class App : Application
     {
         base.OnStartup(e);
 
-        System.AppDomain.CurrentDomain.UnhandledException += (s, ex) =>
+        AppDomain.CurrentDomain.UnhandledException += (s, ex) =>
         {
             MessageBox.Show("[UnhandledException]\n" + ex.ExceptionObject);
         };
@@ -29,7 +29,7 @@ public partial class App : Application
             MessageBox.Show("[DispatcherUnhandledException]\n" + ex.Exception.Message);
             ex.Handled = true;
         };
-        System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (s, ex) =>
+        TaskScheduler.UnobservedTaskException += (s, ex) =>
         {
             MessageBox.Show("[UnobservedTaskException]\n" + ex.Exception);
             ex.SetObserved();

@@ -260,8 +260,8 @@ public partial class WebSlideshowControl : UserControl
 
             // Clearing the animations releases their hold on X; without it the reset to 0 below
             // would not take effect.
-            CurrentTransform.BeginAnimation(TranslateTransform.XProperty, (AnimationTimeline?)null);
-            NextTransform.BeginAnimation(TranslateTransform.XProperty, (AnimationTimeline?)null);
+            CurrentTransform.BeginAnimation(TranslateTransform.XProperty, null);
+            NextTransform.BeginAnimation(TranslateTransform.XProperty, null);
             CurrentTransform.X = 0;
             NextTransform.X = 0;
             if (generation != _loadGeneration) return;

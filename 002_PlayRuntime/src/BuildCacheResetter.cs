@@ -10,7 +10,7 @@ namespace Play_Runtime;
 /// </summary>
 public static class BuildCacheResetter
 {
-    public static async Task ResetAsync(Microsoft.Web.WebView2.Core.CoreWebView2 core,
+    public static async Task ResetAsync(CoreWebView2 core,
         CoreWebView2Environment environment, string startUrl, CancellationToken token = default)
     {
         string origin = new Uri(startUrl).GetLeftPart(UriPartial.Authority);
