@@ -19,20 +19,20 @@ public partial class App : Application
     {
         base.OnStartup(e);
 
-        AppDomain.CurrentDomain.UnhandledException += (s, ex) =>
+        AppDomain.CurrentDomain.UnhandledException += (s, args) =>
         {
-            MessageBox.Show("[UnhandledException]\n" + ex.ExceptionObject);
+            MessageBox.Show("[UnhandledException]\n" + args.ExceptionObject);
         };
         // Marks UI-thread exceptions handled so the launcher stays open after showing them.
-        this.DispatcherUnhandledException += (s, ex) =>
+        this.DispatcherUnhandledException += (s, args) =>
         {
-            MessageBox.Show("[DispatcherUnhandledException]\n" + ex.Exception.Message);
-            ex.Handled = true;
+            MessageBox.Show("[DispatcherUnhandledException]\n" + args.Exception.Message);
+            args.Handled = true;
         };
-        TaskScheduler.UnobservedTaskException += (s, ex) =>
+        TaskScheduler.UnobservedTaskException += (s, args) =>
         {
-            MessageBox.Show("[UnobservedTaskException]\n" + ex.Exception);
-            ex.SetObserved();
+            MessageBox.Show("[UnobservedTaskException]\n" + args.Exception);
+            args.SetObserved();
         };
 
         try {
