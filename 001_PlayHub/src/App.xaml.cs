@@ -1,9 +1,7 @@
-using PlayHub;
 using System;
 using System.Linq;
 using System.Threading;
 using System.Windows;
-using Play_Runtime;
 
 namespace PlayHub;
 

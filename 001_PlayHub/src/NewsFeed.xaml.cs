@@ -1,14 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
-using System.Linq;
-using System.Net.Http;
 using System.Diagnostics;
-using System.Net.Http.Headers;
-using System.Collections.Generic;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Text.Json;
-using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 
