@@ -26,18 +26,18 @@ public static class NativeInstaller
         CatalogPolicy.Identifier(target.Id);
         target.ValidateNative();
         var installationId = Guid.NewGuid().ToString("N");
-        var final = Path.GetFullPath(Path.Combine(parent, game.Id, target.Id));
-        Directory.CreateDirectory(final);
+        var targetDirectory = Path.GetFullPath(Path.Combine(parent, game.Id, target.Id));
+        Directory.CreateDirectory(targetDirectory);
         // Checked after creation so the whole ancestor chain exists and can be inspected.
-        RejectReparseAncestors(final);
+        RejectReparseAncestors(targetDirectory);
         // The exclusive lock serialises installs of the same game target; a second concurrent
         // install fails to open it.
-        using var gameLock = new FileStream(Path.Combine(final, ".install.lock"),
+        using var gameLock = new FileStream(Path.Combine(targetDirectory, ".install.lock"),
             FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-        var staging = CatalogPolicy.ContainedPath(final, ".staging-" + installationId);
+        var staging = CatalogPolicy.ContainedPath(targetDirectory, ".staging-" + installationId);
         // The hash prefix plus a fresh id gives each install its own directory, so an existing
         // install is never overwritten.
-        var installDir = CatalogPolicy.ContainedPath(final, target.Sha256[..16] + "-" + installationId);
+        var installDir = CatalogPolicy.ContainedPath(targetDirectory, target.Sha256[..16] + "-" + installationId);
         Directory.CreateDirectory(staging);
         try
         {
